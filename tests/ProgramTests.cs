@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using IxmeZo.Avsm;
 using Xunit;
 
 namespace IxmeZo.Avsm.Tests
