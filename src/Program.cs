@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
