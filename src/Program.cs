@@ -69,14 +69,14 @@ namespace IxmeZo.Avsm
 					// ...", so at least three arguments are required.
 					if(al.FirstOrDefault() == "-p")
 					{
-						if(al.Count() < 2)
+						if(al.Count < 2)
 						{
 							Console.WriteLine("Password not supplied.");
 							ManagerLogic.printUsage();
 							return;
 						}
 
-						if(al.Count() == 2)
+						if(al.Count == 2)
 						{
 							Console.WriteLine("Command not supplied.");
 							ManagerLogic.printUsage();
