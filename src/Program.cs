@@ -231,7 +231,7 @@ namespace IxmeZo.Avsm
 			static extern bool AllocConsole();
 
 			[DllImport("kernel32.dll", SetLastError = true)]
-			static extern bool AttachConsole(int pid);
+			static extern bool AttachConsole(UInt32 dwProcessId);
 
 			[DllImport("kernel32.dll", SetLastError = true)]
 			static extern bool FreeConsole();
@@ -272,8 +272,8 @@ namespace IxmeZo.Avsm
 				DuplicateHandle(currentProcess, currentOut, currentProcess, out stdOut, 0, true, DUPLICATE_SAME_ACCESS);
 				DuplicateHandle(currentProcess, currentErr, currentProcess, out stdErr, 0, true, DUPLICATE_SAME_ACCESS);
 
-				// -1 is ATTACH_PARENT_PROCESS, meaning the console of the launching process.
-				if(!AttachConsole(-1))
+				// ATTACH_PARENT_PROCESS means the console of the launching process.
+				if(!AttachConsole(ATTACH_PARENT_PROCESS))
 				{
 					AllocConsole();
 					allocated = true;

@@ -3,7 +3,7 @@
    its parent's console, so console output stays on the process's own standard output. */
 #define INVALID ((void *)-1)
 
-int AttachConsole(int pid) { return 1; }
+int AttachConsole(unsigned pid) { return 1; }
 int AllocConsole(void) { return 1; }
 int FreeConsole(void) { return 1; }
 void *GetStdHandle(unsigned std) { return INVALID; }
